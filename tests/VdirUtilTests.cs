@@ -107,6 +107,6 @@ public class VdirUtilTests
 		// The reader stays open when it throws, so the other layout goes in a file of its own.
 		File.WriteAllText("apps.xml", "<apps>\n</apps>\n");
 		Assert.Throws<XmlException>(() => VdirUtil.CreateOrDeleteApps(folder, "apps.xml", true));
-		Assert.Throws<XmlException>(() => Apps(true, Vdir("A", "", "a").Replace("name", "nom")));
+		Assert.Throws<XmlException>(() => Apps(true, "\t<vdir>\n\t\t<parent></parent>\n\t\t<name>A</name>\n\t\t<path>a</path>\n\t</vdir>\n"));
 	}
 }
