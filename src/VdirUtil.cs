@@ -41,42 +41,47 @@ namespace RENRITIA.Util
 			// Disabling the resolver stops the reader from fetching any external DTD or entity
 			// referenced by the input file.
 			xtr.XmlResolver = null;
-			xtr.Read();
-			// The first Read moves onto the first node, so the root element must be "vdirs" or
-			// this throws.
-			xtr.ReadStartElement("vdirs");
-			// The loop ends at the first node that is not a "vdir" element. Each vdir must hold
-			// name, parent and path in exactly that order, or ReadStartElement throws.
-			while (xtr.Read() &&
-				xtr.LocalName == "vdir")
+			try
 			{
-				xtr.ReadStartElement("vdir");  //<vdir>
-				//Name of the virtual directory
-				xtr.ReadStartElement("name");     //<name>
-				string vdirName = xtr.ReadString();
-				xtr.ReadEndElement();             //</name>
+				xtr.Read();
+				// The first Read moves onto the first node, so the root element must be "vdirs" or
+				// this throws.
+				xtr.ReadStartElement("vdirs");
+				// The loop ends at the first content node that is not a "vdir" element. Each vdir must
+				// hold name, parent and path in exactly that order, or ReadStartElement throws.
+				while (xtr.IsStartElement("vdir"))
+				{
+					xtr.ReadStartElement("vdir");  //<vdir>
+					//Name of the virtual directory
+					xtr.ReadStartElement("name");     //<name>
+					string vdirName = xtr.ReadString();
+					xtr.ReadEndElement();             //</name>
 
-				//Name of the parent of this virtual directory
-				xtr.ReadStartElement("parent");   //<parent> 
-				string vdirParentName = xtr.ReadString();
-				xtr.ReadEndElement();             //</parent>
+					//Name of the parent of this virtual directory
+					xtr.ReadStartElement("parent");   //<parent> 
+					string vdirParentName = xtr.ReadString();
+					xtr.ReadEndElement();             //</parent>
 
-				//Relative to this class's location, the physical path of the lib/code folder
-				xtr.ReadStartElement("path");     //<path>
-				string vdirPath = xtr.ReadString();          //path (relative to this class's location)
-				xtr.ReadEndElement();             //</path>
+					//Relative to this class's location, the physical path of the lib/code folder
+					xtr.ReadStartElement("path");     //<path>
+					string vdirPath = xtr.ReadString();          //path (relative to this class's location)
+					xtr.ReadEndElement();             //</path>
 
-				// The path is joined to curPath, so curPath "C:\app" with path "lib" gives
-				// "C:\app\lib".
-				if (create)
-                    CreateApplication(vdirName, vdirParentName, curPath + @"\" + vdirPath);
-				else
-					if (vdirParentName == "")  //only delete top-level applications
-						DeleteApplication(vdirName);
-				xtr.ReadEndElement();        //</vdir>
+					// The path is joined to curPath, so curPath "C:\app" with path "lib" gives
+					// "C:\app\lib".
+					if (create)
+	                    CreateApplication(vdirName, vdirParentName, curPath + @"\" + vdirPath);
+					else
+						if (vdirParentName == "")  //only delete top-level applications
+							DeleteApplication(vdirName);
+					xtr.ReadEndElement();        //</vdir>
+				}
+				xtr.ReadEndElement();        //</vdirs>
 			}
-			xtr.ReadEndElement();        //</vdirs>
-			xtr.Close();
+			finally
+			{
+				xtr.Close();
+			}
 		}
 
 		public static void DeleteApplication(string appName)
@@ -106,9 +111,8 @@ namespace RENRITIA.Util
                     extension, 
                     isapi, 
                     checkIfFileExists ? 5 : 1);	//5ローカルファイル存在の確認
-                // Only the first ScriptMaps entry is overwritten; the other entries stay as they
-                // are.
-                child.Properties["ScriptMaps"][0] = script_entry;
+                // The entry is added after the mappings the application has or inherits.
+                child.Properties["ScriptMaps"].Add(script_entry);
                 child.CommitChanges();
                 w3svc.CommitChanges();
             }

@@ -160,6 +160,13 @@ namespace System.DirectoryServices
 			}
 		}
 
+		public int Add(object value)
+		{
+			int index = Values().Count;
+			this[index] = value;
+			return index;
+		}
+
 		public object Value
 		{
 			get

@@ -61,7 +61,8 @@ public class VdirUtilTests
 		Apps(false, Vdir("C", "A", "c"));
 		Assert.NotNull(Key("/A").Children.Find("C", "IIsWebVirtualDir"));
 		Assert.DoesNotContain("cannot find the path", output.ToString());
-		Apps(false, threeApps);
+		// With no white space between the elements
+		Apps(false, string.Concat(threeApps).Replace("\n", "").Replace("\t", ""));
 		Assert.Throws<COMException>(() => Key("").Children.Find("A", "IIsWebVirtualDir"));
 		Assert.Throws<COMException>(() => Key("").Children.Find("B", "IIsWebVirtualDir"));
 		VdirUtil.DeleteApplication("A");
@@ -85,7 +86,7 @@ public class VdirUtilTests
 	}
 
 	[Fact]
-	public void ScriptMapReplacesOnlyTheApplicationsFirstEntry()
+	public void ScriptMapIsAddedAfterTheInheritedEntries()
 	{
 		DirectoryEntry root = Key("");
 		root.Properties["ScriptMaps"][0] = ".asp,asp.dll,5,GET";
@@ -93,10 +94,10 @@ public class VdirUtilTests
 		root.CommitChanges();
 		VdirUtil.CreateApplication("A", "", folder);
 		VdirUtil.CreateScriptMapEntry("A", ".ext", "isapi", true);
-		Assert.Equal(new[] { ".ext,isapi,5,GET, HEAD, POST", ".aspx,aspnet.dll,1,GET" }, Key("/A").Properties["ScriptMaps"].Value);
-		VdirUtil.CreateScriptMapEntry("A", ".ext", "isapi", false);
-		Assert.Equal(".ext,isapi,1,GET, HEAD, POST", Key("/A").Properties["ScriptMaps"][0]);
-		Assert.Equal(".asp,asp.dll,5,GET", Key("").Properties["ScriptMaps"][0]);
+		VdirUtil.CreateScriptMapEntry("A", ".other", "isapi", false);
+		Assert.Equal(new[] { ".asp,asp.dll,5,GET", ".aspx,aspnet.dll,1,GET", ".ext,isapi,5,GET, HEAD, POST",
+			".other,isapi,1,GET, HEAD, POST" }, Key("/A").Properties["ScriptMaps"].Value);
+		Assert.Equal(2, ((object[])Key("").Properties["ScriptMaps"].Value).Length);
 		VdirUtil.CreateScriptMapEntry("Missing", ".ext", "isapi", true);
 		Assert.Contains("cannot find the path", output.ToString());
 	}
@@ -104,7 +105,6 @@ public class VdirUtilTests
 	[Fact]
 	public void RejectsAnotherLayout()
 	{
-		// The reader stays open when it throws, so the other layout goes in a file of its own.
 		File.WriteAllText("apps.xml", "<apps>\n</apps>\n");
 		Assert.Throws<XmlException>(() => VdirUtil.CreateOrDeleteApps(folder, "apps.xml", true));
 		Assert.Throws<XmlException>(() => Apps(true, "\t<vdir>\n\t\t<parent></parent>\n\t\t<name>A</name>\n\t\t<path>a</path>\n\t</vdir>\n"));
